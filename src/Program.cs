@@ -186,9 +186,9 @@ public static class SelfTest
         // Real live-input transport, including packet gaps and recovery.
         var live = new LiveAudioSource(
             NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(48000, 2));
-        // One packet is 480 stereo frames (10 ms at 48 kHz) taken from the start of a tone.
+        // One packet is 960 stereo frames (20 ms at 48 kHz) taken from the start of a tone.
         var packet = Tone(48000, 2, 1);
-        var packetBytes = new byte[480 * 2 * 4];
+        var packetBytes = new byte[960 * 2 * 4];
         Buffer.BlockCopy(packet, 0, packetBytes, 0, packetBytes.Length);
         var liveOut = new float[960];
         // Give the startup reserve a small extra packet so the same steady
