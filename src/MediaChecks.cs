@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.Globalization;
 using Windows.Media.Control;
 using Windows.Media.Playback;

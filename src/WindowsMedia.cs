@@ -54,7 +54,7 @@ internal sealed class WindowsMedia
         return cachedArtwork;
     }
 
-    public async Task<MediaSnapshot> ReadAsync(string preferredApp)
+    public async Task<MediaSnapshot> ReadAsync(string? preferredApp = null)
     {
         try
         {
