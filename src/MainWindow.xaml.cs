@@ -183,7 +183,7 @@ public partial class MainWindow : Window
         ShowPosition();
     }
 
-    static BitmapImage? Picture(byte[]? data)
+    BitmapImage? Picture(byte[]? data)
     {
         if (data is not { Length: > 0 }) return null;
         try
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
         }
         catch (Exception x)
         {
-            Storage.Log("Song artwork", x);
+            Fail("Showing the song's artwork", x);
             return null;
         }
     }
