@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         filling = true;
         PitchSlider.Value = engine.Controls.Pitch = settings.Pitch;
         VolumeSlider.Value = engine.Controls.Volume = settings.Volume;
-        PitchText.Text = $"{settings.Pitch:+0.0;-0.0;0}";
+        ShowPitch();
         WindowsOption.IsChecked = settings.UseWindowsAudio;
         FileOption.IsChecked = !settings.UseWindowsAudio;
         foreach (var mood in settings.Moods)
@@ -263,9 +263,11 @@ public partial class MainWindow : Window
     {
         if (filling) return;
         engine.Controls.Pitch = settings.Pitch = PitchSlider.Value;
-        PitchText.Text = $"{settings.Pitch:+0.0;-0.0;0}";
+        ShowPitch();
         Save();
     }
+
+    void ShowPitch() => PitchText.Text = $"{PitchSlider.Value:+0.0;-0.0;0}";
 
     void VolumeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
@@ -470,6 +472,8 @@ public partial class MainWindow : Window
         FileOpenButton, FilePauseButton, FileSlider, FileTimeText
     ];
 
+    Rect Bounds(FrameworkElement control) => control.TransformToAncestor(Root).TransformBounds(new Rect(control.RenderSize));
+
     /// <summary>
     /// Lays the content out at the minimum and the normal window size without showing the window,
     /// saves each as a PNG, and throws when a checked control has no size or lies outside.
@@ -491,7 +495,7 @@ public partial class MainWindow : Window
             {
                 if (control.ActualWidth < 1 || control.ActualHeight < 1)
                     throw new InvalidOperationException($"{control.Name} has no size at the {name} size.");
-                var box = control.TransformToAncestor(Root).TransformBounds(new Rect(control.RenderSize));
+                var box = Bounds(control);
                 if (box.Left < 0 || box.Top < 0 || box.Right > width + 0.5 || box.Bottom > height + 0.5)
                     throw new InvalidOperationException($"{control.Name} lies outside the window at the {name} size: {box}.");
             }
@@ -519,8 +523,7 @@ public partial class MainWindow : Window
         Check(PreviousButton.IsEnabled == read.CanPrevious && PlayPauseButton.IsEnabled == read.CanPlayPause &&
             NextButton.IsEnabled == read.CanNext && SeekSlider.IsEnabled == read.CanSeek,
             "Previous, Play/Pause, Next and the seek slider are enabled as the snapshot allows.");
-        var box = PlayerPanel.TransformToAncestor(Root).TransformBounds(new Rect(PlayerPanel.RenderSize));
-        Check(PlayerPanel.ActualWidth > 0 && new Rect(Root.RenderSize).Contains(box), "The player lies inside the window.");
+        Check(PlayerPanel.ActualWidth > 0 && new Rect(Root.RenderSize).Contains(Bounds(PlayerPanel)), "The player lies inside the window.");
         File.WriteAllLines(path, report);
     }
 }
