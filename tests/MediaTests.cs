@@ -1,3 +1,4 @@
+using System.IO;
 using PitchChanger;
 using Xunit;
 
@@ -59,5 +60,19 @@ public class AudioEngineTests
         var error = Assert.Throws<InvalidOperationException>(() => engine.StartWindows("cable", "cable"));
         Assert.Contains("feedback loop", error.Message);
         Assert.False(engine.IsActive);
+    }
+
+    [Fact]
+    public void AFileIsDecodedAndPitchedToItsEndWithTheDelayPlayedOut()
+    {
+        using var reader = new NAudio.Wave.AudioFileReader(Path.Combine(AppContext.BaseDirectory, "Samples", "demo-original.wav"));
+        var channels = reader.WaveFormat.Channels;
+        var fileFrames = reader.Length / reader.WaveFormat.BlockAlign;
+        using var provider = new PitchProvider(reader, new AudioControls { Pitch = 5 }, finite: true);
+
+        var buffer = new float[4800 * channels];
+        while (provider.Read(buffer, 0, buffer.Length) == buffer.Length) { }
+
+        Assert.Equal(fileFrames + provider.LatencyFrames, provider.FramesProduced);
     }
 }
