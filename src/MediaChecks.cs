@@ -45,6 +45,7 @@ internal static class MediaChecks {
 		double? restorePosition = null;
 		bool touched = false;
 		bool accepted;
+		bool failed = false;
 		// Used only during restoration. It refuses to send restore commands if the track has
 		// changed, so a different song is never sought.
 		async Task<MediaSnapshot> ReadSameTrackAsync() {
@@ -90,24 +91,33 @@ internal static class MediaChecks {
 			// Allows 0.75 s of tolerance because the app reports its position with some lag and
 			// rounding.
 			await WaitForAsync(s => !s.Playing && Math.Abs(s.Position - requested) < 0.75, "Spotify confirms the requested seek position.");
+		} catch {
+			failed = true;
+			throw;
 		} finally {
-			if (touched) {
-				latest = await ReadSameTrackAsync();
-				if (restorePosition is double restore) {
-					accepted = await controller.SendAsync(latest, MediaAction.Seek, restore);
-					Check(accepted, "Spotify accepts restoration of the original position.");
-					await WaitForAsync(s => Math.Abs(s.Position - restore) < 0.75, "Spotify confirms its restored position.");
+			try {
+				if (touched) {
+					latest = await ReadSameTrackAsync();
+					if (restorePosition is double restore) {
+						accepted = await controller.SendAsync(latest, MediaAction.Seek, restore);
+						Check(accepted, "Spotify accepts restoration of the original position.");
+						await WaitForAsync(s => Math.Abs(s.Position - restore) < 0.75, "Spotify confirms its restored position.");
+					}
+					latest = await ReadSameTrackAsync();
+					if (latest.Playing != original.Playing) {
+						accepted = await controller.SendAsync(latest, MediaAction.PlayPause);
+						Check(accepted, "Spotify accepts restoration of its original playing/paused state.");
+					}
+					// Runs even when no toggle was needed, confirming the final state before the
+					// report is written.
+					await WaitForAsync(s => s.Playing == original.Playing, "Spotify finishes in its original playing/paused state.");
 				}
-				latest = await ReadSameTrackAsync();
-				if (latest.Playing != original.Playing) {
-					accepted = await controller.SendAsync(latest, MediaAction.PlayPause);
-					Check(accepted, "Spotify accepts restoration of its original playing/paused state.");
-				}
-				// Runs even when no toggle was needed, confirming the final state before the
-				// report is written.
-				await WaitForAsync(s => s.Playing == original.Playing, "Spotify finishes in its original playing/paused state.");
+			} catch (Exception restoreError) when (failed) {
+				// The first failure is the one rethrown; a restore failure after it goes into the report.
+				report.Add("FAIL: " + restoreError.Message);
+			} finally {
+				File.WriteAllLines(path, report);
 			}
-			File.WriteAllLines(path, report);
 		}
 		// Reached only on success, because an exception thrown from try or finally skips this
 		// line.

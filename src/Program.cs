@@ -202,8 +202,8 @@ public static class SelfTest
             "The live route did not build its startup reserve.");
         checks++;
         live.Add(packetBytes, packetBytes.Length);
-        // Two 960-sample reads drain one packet per cycle, but a packet arrives only every other
-        // cycle, so the reserve must carry each gap without an underrun.
+        // Each 960-sample read takes 480 stereo frames, half a packet, and a packet arrives every
+        // other cycle, so supply meets demand and the reserve must carry each gap without an underrun.
         for (var cycle = 0; cycle < 300; cycle++)
         {
             if (cycle % 2 == 0) live.Add(packetBytes, packetBytes.Length);
