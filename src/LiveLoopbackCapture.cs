@@ -1,5 +1,4 @@
 using NAudio.CoreAudioApi;
-using NAudio.Wave;
 
 namespace PitchChanger;
 
