@@ -102,7 +102,7 @@ public partial class App : System.Windows.Application
         {
             try
             {
-                var snapshot = Task.Run(() => new PitchChanger.WindowsMedia().ReadAsync()).GetAwaiter().GetResult();
+                var snapshot = Task.Run(() => new WindowsMedia().ReadAsync()).GetAwaiter().GetResult();
                 File.WriteAllText(
                     e.Args[1],
                     JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = true }));
@@ -225,7 +225,7 @@ public partial class App : System.Windows.Application
         // Queued with BeginInvoke so resuming runs after the window has shown and startup has
         // finished.
         if (Array.IndexOf(e.Args, "--resume-live") >= 0)
-            Dispatcher.BeginInvoke((Action)appWindow.ResumeLiveAfterUpdate);
+            Dispatcher.BeginInvoke(appWindow.ResumeLiveAfterUpdate);
     }
 
     protected override void OnExit(ExitEventArgs e)

@@ -185,8 +185,7 @@ internal static class MediaChecks {
 			}
 			Check(id is not null, "Temporary silent Windows media session is discoverable.");
 			WindowsMedia media = new();
-			MediaSnapshot snapshot;
-			snapshot = await media.ReadAsync(id);
+			MediaSnapshot snapshot = await media.ReadAsync(id);
 			Check(snapshot.Title == title && snapshot.Artist == "Local test fixture", "Actual Windows song metadata reaches the controller.");
 
 			async Task Send(MediaAction action, string expected, double seconds = 0, bool automatic = false) {
